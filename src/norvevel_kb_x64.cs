@@ -408,9 +408,9 @@ namespace MelleRo
 					System.IO.Packaging.PackagePart meta = archive.CreatePart(Manifest, "text/plain", System.IO.Packaging.CompressionOption.Normal);
 					// UTF-8 with a byte-order mark. The StreamReader in Read detects the mark, so
 					// it is not counted as part of the header.
-					using(StreamWriter w = new StreamWriter(meta.GetStream(), new UTF8Encoding(true)))
+					using(StreamWriter w = new StreamWriter(meta.GetStream(), new UTF8Encoding(true)) { NewLine = "\r\n" })
 					{
-						// WriteLine ends the header with CRLF. Read requires exactly these ten
+						// WriteLine ends the header with CRLF. Read requires exactly these nine
 						// characters followed by carriage return and line feed.
 						w.WriteLine("MELLERO-1");
 						w.WriteLine(inventory.Windows + " · " + inventory.Architecture);

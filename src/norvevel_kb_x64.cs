@@ -259,7 +259,7 @@ namespace MelleRo
 		/// </summary>
 		internal string Summary()
 		{
-			return Windows + " · " + Architecture + "\r\n" + (Office.Length == 0 ? Localization.Get(15) : Office)
+			return Windows + " · " + Architecture + "\r\n\r\n" + (Office.Length == 0 ? Localization.Get(15) : Office)
 				+ "\r\n\r\n" + (KbAvailable ? Localization.Get(16) + Kbs.Length : Localization.Get(17));
 		}
 	}

@@ -8,6 +8,7 @@
  *                      store stands in for the Windows trust store.
  */
 #include <fcntl.h>
+#include <iconv.h>
 #include <spawn.h>
 #include <stdint.h>
 #include <stdio.h>
@@ -79,24 +80,20 @@ void GetNativeSystemInfo(void *info)
 	memcpy(info, &processor, sizeof processor);
 }
 
-/* UTF-16 from the marshalled string to UTF-8 for the file system. */
+/* UTF-16 from the marshalled string to UTF-8 for the file system, through the C library's iconv. */
 static char *Utf8(const uint16_t *text)
 {
 	size_t length = 0;
 	while(text[length]) length++;
-	char *result = malloc(length * 3 + 1), *out = result;
-	if(result == NULL) return NULL;
-	for(size_t i = 0; i < length; i++)
+	size_t left = length * 2, room = length * 3 + 1;
+	char *input = (char *)text, *result = calloc(room, 1), *out = result;
+	iconv_t convert = iconv_open("UTF-8", "UTF-16LE");
+	if(result == NULL || convert == (iconv_t)-1 || iconv(convert, &input, &left, &out, &room) == (size_t)-1)
 	{
-		uint32_t c = text[i];
-		if(c >= 0xD800 && c < 0xDC00 && text[i + 1] >= 0xDC00 && text[i + 1] < 0xE000)
-			c = 0x10000 + ((c - 0xD800) << 10) + (text[++i] - 0xDC00);
-		if(c < 0x80) *out++ = (char)c;
-		else if(c < 0x800) { *out++ = (char)(0xC0 | c >> 6); *out++ = (char)(0x80 | (c & 0x3F)); }
-		else if(c < 0x10000) { *out++ = (char)(0xE0 | c >> 12); *out++ = (char)(0x80 | (c >> 6 & 0x3F)); *out++ = (char)(0x80 | (c & 0x3F)); }
-		else { *out++ = (char)(0xF0 | c >> 18); *out++ = (char)(0x80 | (c >> 12 & 0x3F)); *out++ = (char)(0x80 | (c >> 6 & 0x3F)); *out++ = (char)(0x80 | (c & 0x3F)); }
+		free(result);
+		result = NULL;
 	}
-	*out = '\0';
+	if(convert != (iconv_t)-1) iconv_close(convert);
 	return result;
 }
 

@@ -472,7 +472,8 @@ namespace MelleRo
 
 		/// <summary>
 		/// Copies one package out of the archive and rehashes it on the way. A checksum that
-		/// differs from the hash in the part URI throws after the copy.
+		/// differs from the hash in the part URI throws after the copy, and any failure deletes
+		/// the copy.
 		/// </summary>
 		internal static void CopyVerified(ArchiveItem item, string destination)
 		{
@@ -481,7 +482,8 @@ namespace MelleRo
 			using(System.IO.Packaging.Package archive = System.IO.Packaging.Package.Open(item.Path, FileMode.Open, FileAccess.Read, FileShare.Read))
 			using(Stream input = archive.GetPart(Part(item.Hash, item.Name)).GetStream(FileMode.Open, FileAccess.Read))
 			using(FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
-				if(Transfer(input, output, MaximumPackage) != item.Hash) throw new IOException(Localization.Get(28));
+				try { if(Transfer(input, output, MaximumPackage) != item.Hash) throw new IOException(Localization.Get(28)); }
+				catch { output.Dispose(); File.Delete(destination); throw; }
 		}
 	}
 }

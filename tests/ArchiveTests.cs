@@ -75,8 +75,10 @@ namespace MelleRo.Tests
 				Assert.Equal(Localization.Get(27), Assert.Throws<IOException>(() => UpdateArchive.Read(zip)).Message);
 
 			ArchiveItem changed = UpdateArchive.Read(Zip("MELLERO-1\r\n", package)).Single();
-			var error = Assert.Throws<IOException>(() => UpdateArchive.CopyVerified(changed, Path.Combine(folder, "copy")));
+			string copy = Path.Combine(folder, "copy");
+			var error = Assert.Throws<IOException>(() => UpdateArchive.CopyVerified(changed, copy));
 			Assert.Equal(Localization.Get(28), error.Message);
+			Assert.False(File.Exists(copy));
 		}
 
 		[Fact]

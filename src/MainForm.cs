@@ -117,7 +117,7 @@ namespace MelleRo
 			run.Text = Localization.Get(5);
 			hint.Text = Localization.Get(38);
 			summary.Text = inventory == null ? "" : inventory.Summary();
-			status.Text = statusText == null ? "" : statusText();
+			Status(statusText);
 		}
 
 		void Status(Func<string> text)

@@ -19,7 +19,7 @@
 
 extern char **environ;
 
-/* Laid out as NativeVersion in src/norvevel_kb_x64.cs. */
+/* Laid out as NativeVersion in src/UpdateArchive.cs. */
 typedef struct
 {
 	uint32_t Size, Major, Minor, Build, Platform;

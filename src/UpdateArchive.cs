@@ -11,9 +11,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.IO.Packaging;
 using System.Linq;
 using System.Management;
 using System.Runtime.InteropServices;
+using System.Security.Cryptography;
 using System.Text;
 using System.Text.RegularExpressions;
 using Microsoft.Win32;
@@ -41,8 +43,8 @@ namespace MelleRo
 		/// caller pick a message by its position alone. Index 17, for example, is the "KB list is
 		/// unavailable" message in every language.
 		/// </summary>
-		static readonly System.Collections.Generic.Dictionary<string, string[]> Strings =
-			new System.Collections.Generic.Dictionary<string, string[]>
+		static readonly Dictionary<string, string[]> Strings =
+			new Dictionary<string, string[]>
 		{
 			{ "ru", new[] { "Сканировать ПК", "Открыть каталог Microsoft", "Добавить пакеты", "Создать ZIP", "Открыть ZIP", "Запустить выбранный пакет", "С этого ПК", "Пакеты для нового архива", "Пакеты из открытого архива", "Выберите KB в списке.", "Сканирование…", "ZIP сохранён. Пакетов: ", "Архив открыт. Пакетов: ", "Выберите один пакет справа.", "Закройте приложения и проверьте, подходит ли пакет этому ПК. Штатный установщик может отказать или запросить перезагрузку.\n\nЗапустить: ", "Office не найден в проверенных разделах реестра.", "Windows KB (QFE): ", "Список KB недоступен.", "Работа выполняется…", "Отменено.", "Установщик завершился успешно.", "Установщик запросил перезагрузку.", "Пакет уже установлен или неприменим.", "Код завершения установщика: ", "Проверка ПК и обновлений", "Язык интерфейса", "Неподдерживаемый пакет: ", "Архив MelleRo не распознан или не содержит пакетов.", "Контрольная сумма пакета не совпадает.", "Пакет больше 12 ГБ.", "На Windows XP формат MSU не поддерживается.", "На этом ПК не обнаружен Office с установкой MSI. Для Click-to-Run используйте Office Deployment Tool.", "Разрядность пакета не совпадает с Windows на этом ПК.", "Подпись Microsoft не удалось проверить. Пакет не запущен.", "Не удалось запустить штатный установщик.", "Выберите скачанные пакеты MSU, MSP или подписанные EXE с номером KB.", "Уберите выбранный пакет", "Сканирование ПК показывает данные этого компьютера. Сохраните скачанные пакеты в ZIP и откройте его на другом ПК. Установка запускается по одному пакету.", "Применимость проверяет установщик Microsoft.", "Версия Windows не соответствует имени пакета.", "Сохранить список KB", "Номеров KB сохранено: " } },
 			{ "en", new[] { "Scan this PC", "Open Microsoft Catalog", "Add packages", "Create ZIP", "Open ZIP", "Run selected package", "This PC", "Packages for a new archive", "Packages in the open archive", "Select a KB in the list.", "Scanning…", "ZIP saved. Packages: ", "Archive opened. Packages: ", "Select one package on the right.", "Close other applications and check that this package is intended for this PC. Microsoft setup may reject it or request a restart.\n\nRun: ", "Office was not found in the registry locations checked.", "Windows KBs (QFE): ", "The KB list is unavailable.", "Working…", "Cancelled.", "The installer completed successfully.", "The installer requested a restart.", "The package is already installed or does not apply.", "Installer exit code: ", "PC and update inventory", "Interface language", "Unsupported package: ", "The MelleRo archive is invalid or contains no packages.", "The package checksum does not match.", "The package exceeds 12 GB.", "Windows XP does not support MSU.", "No MSI-based Office was detected on this PC. For Click-to-Run, use the Office Deployment Tool.", "The package architecture differs from this PC.", "The Microsoft signature could not be verified. The package was not run.", "The Microsoft installer could not be started.", "Choose downloaded MSU, MSP or signed KB-numbered EXE packages.", "Remove selected package", "Scan shows the details of this PC. Put downloaded packages in a ZIP and open it on another PC. Run one package at a time.", "Microsoft setup checks applicability.", "The Windows version differs from the package filename.", "Save KB list", "KB numbers saved: " } },
@@ -241,7 +243,7 @@ namespace MelleRo
 			{
 				// Access or WMI errors only mark the update list as unknown. Any other exception
 				// type is rethrown.
-				if(ex is System.Management.ManagementException || ex is UnauthorizedAccessException) known = false;
+				if(ex is ManagementException || ex is UnauthorizedAccessException) known = false;
 				else throw;
 			}
 
@@ -288,7 +290,7 @@ namespace MelleRo
 		/// copying, not to the archive as a whole.
 		/// </summary>
 		const long MaximumPackage = 12L * 1024 * 1024 * 1024;
-		static readonly Uri Manifest = System.IO.Packaging.PackUriHelper.CreatePartUri(new Uri("inventory.txt", UriKind.Relative));
+		static readonly Uri Manifest = PackUriHelper.CreatePartUri(new Uri("inventory.txt", UriKind.Relative));
 
 		/// <summary>
 		/// Accepts .msu and .msp files by extension alone. An .exe file also needs a KB number
@@ -324,7 +326,7 @@ namespace MelleRo
 		/// </summary>
 		static Uri Part(string hash, string name)
 		{
-			return System.IO.Packaging.PackUriHelper.CreatePartUri(new Uri("/packages/" + hash + "/"
+			return PackUriHelper.CreatePartUri(new Uri("/packages/" + hash + "/"
 				+ Uri.EscapeDataString(name), UriKind.Relative));
 		}
 
@@ -335,7 +337,7 @@ namespace MelleRo
 		/// </summary>
 		static string Transfer(Stream input, Stream output, long maximum)
 		{
-			using(System.Security.Cryptography.SHA256 sha = System.Security.Cryptography.SHA256.Create())
+			using(SHA256 sha = SHA256.Create())
 			{
 				byte[] buffer = new byte[1 << 17];
 				int length;
@@ -361,7 +363,7 @@ namespace MelleRo
 		/// Returns the number of distinct packages written. Files with identical content are stored
 		/// only once, so this can be lower than the number of paths given.
 		/// </summary>
-		internal static int Build(string target, System.Collections.Generic.IEnumerable<string> paths, Inventory inventory)
+		internal static int Build(string target, IEnumerable<string> paths, Inventory inventory)
 		{
 			// The temporary file sits in the target's folder, so the final File.Move stays on one
 			// volume. The GUID makes a clash with CreateNew unlikely.
@@ -369,7 +371,7 @@ namespace MelleRo
 			var hashes = new HashSet<string>(StringComparer.Ordinal);
 			try
 			{
-				using(System.IO.Packaging.Package archive = System.IO.Packaging.Package.Open(temp,
+				using(Package archive = Package.Open(temp,
 					FileMode.CreateNew, FileAccess.ReadWrite, FileShare.None))
 				{
 					foreach(string path in paths)
@@ -392,8 +394,8 @@ namespace MelleRo
 							// again. A file that changed between the passes then fails the
 							// checksum comparison.
 							source.Position = 0;
-							System.IO.Packaging.PackagePart part = archive.CreatePart(
-								Part(hash, name), "application/octet-stream", System.IO.Packaging.CompressionOption.NotCompressed);
+							PackagePart part = archive.CreatePart(
+								Part(hash, name), "application/octet-stream", CompressionOption.NotCompressed);
 							// Packages are stored uncompressed, which keeps the part at the
 							// source's own size.
 							using(Stream output = part.GetStream(FileMode.Create, FileAccess.Write))
@@ -403,7 +405,7 @@ namespace MelleRo
 
 					// Created after all packages are written, so the manifest is present only when
 					// every package was accepted.
-					System.IO.Packaging.PackagePart meta = archive.CreatePart(Manifest, "text/plain", System.IO.Packaging.CompressionOption.Normal);
+					PackagePart meta = archive.CreatePart(Manifest, "text/plain", CompressionOption.Normal);
 					// UTF-8 with a byte-order mark. The StreamReader in Read detects the mark, so
 					// it is not counted as part of the header.
 					using(StreamWriter w = new StreamWriter(meta.GetStream(), new UTF8Encoding(true)) { NewLine = "\r\n" })
@@ -431,7 +433,7 @@ namespace MelleRo
 		/// </summary>
 		internal static ArchiveItem[] Read(string path)
 		{
-			using(System.IO.Packaging.Package archive = System.IO.Packaging.Package.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
+			using(Package archive = Package.Open(path, FileMode.Open, FileAccess.Read, FileShare.Read))
 			{
 				// A ZIP without the manifest part is rejected as not being a valid archive for
 				// this tool.
@@ -445,8 +447,8 @@ namespace MelleRo
 						|| manifest.Read() != 13 || manifest.Read() != 10)
 						throw new IOException(Localization.Get(27));
 				}
-				var items = new System.Collections.Generic.List<ArchiveItem>();
-				foreach(System.IO.Packaging.PackagePart part in archive.GetParts())
+				var items = new List<ArchiveItem>();
+				foreach(PackagePart part in archive.GetParts())
 				{
 					string uri = part.Uri.OriginalString;
 					// The manifest is the only part allowed outside /packages.
@@ -477,7 +479,7 @@ namespace MelleRo
 		{
 			// The archive is reopened on each call. Opening the destination with CreateNew makes
 			// it throw when the file already exists, so no existing file is overwritten.
-			using(System.IO.Packaging.Package archive = System.IO.Packaging.Package.Open(item.Path, FileMode.Open, FileAccess.Read, FileShare.Read))
+			using(Package archive = Package.Open(item.Path, FileMode.Open, FileAccess.Read, FileShare.Read))
 			using(Stream input = archive.GetPart(Part(item.Hash, item.Name)).GetStream(FileMode.Open, FileAccess.Read))
 			using(FileStream output = new FileStream(destination, FileMode.CreateNew, FileAccess.Write, FileShare.None))
 				try { if(Transfer(input, output, MaximumPackage) != item.Hash) throw new IOException(Localization.Get(28)); }

@@ -57,10 +57,10 @@ namespace MelleRo
 
 		internal static string Get(int i)
 		{
-			string[] r;
+			string[] texts;
 			// An unknown culture such as "pt" falls back to the English array. An index past the
 			// end of the array throws IndexOutOfRangeException.
-			return (Strings.TryGetValue(Current, out r) ? r : Strings["en"])[i];
+			return (Strings.TryGetValue(Current, out texts) ? texts : Strings["en"])[i];
 		}
 	}
 

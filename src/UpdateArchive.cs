@@ -410,7 +410,7 @@ namespace MelleRo
 					// it is not counted as part of the header.
 					using(StreamWriter w = new StreamWriter(meta.GetStream(), new UTF8Encoding(true)) { NewLine = "\r\n" })
 					{
-						// WriteLine ends the header with CRLF. Read requires exactly these ten
+						// WriteLine ends the header with CRLF. Read requires exactly these nine
 						// characters followed by carriage return and line feed.
 						w.WriteLine("MELLERO-1");
 						w.WriteLine(inventory.Windows + " · " + inventory.Architecture);
